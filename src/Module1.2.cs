@@ -1,12 +1,13 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using ImageCopy;
 
 internal partial class Module1
 {
     private const int SETTINGTHENUMBER = 0;
-    private const int WRITETOIMAGE = 1;
-    private const int WRITINGTODISK = 2;
+    internal const int WRITETOIMAGE = 1;
+    internal const int WRITINGTODISK = 2;
     private const int CLEANINGUP = 3;
 
     /// <summary>
@@ -333,8 +334,9 @@ internal partial class Module1
                             }
                         }
 
-                        // If the matching mapping has no Image children, index 0 is out of range
-                        // here and this throws.
+                        // A mapping without Image children is no match.
+                        if (form1.alImagePaths.Count == 0)
+                            break;
                         form1.comboBox2.SelectedIndex = 0;
                         System.String endpath;
                         endpath = System.IO.Path.GetFileName((string) form1.alImagePaths[0]);
@@ -579,5 +581,330 @@ internal partial class Module1
 		size = new System.Drawing.Size(144,47);
 		form1.groupBox7.Size = size;
 	}
+
+
+    // state shared by the window, the drive search and the write/read worker
+    internal static volatile int status;
+    private static unsafe void* hFile;
+    private static unsafe void* hRawDisk;
+    private static unsafe void* filen = (void*)-1;
+    private static unsafe sbyte* volumeFileName;
+    private static unsafe sbyte* filelocation;
+    private static unsafe sbyte* sectorData;
+    private static uint sectorsize;
+    private static volatile bool bSearchingDrives;
+    private static uint startTime_;
+
+    private const uint GENERIC_READ = 0x80000000;
+    private const uint GENERIC_WRITE = 0x40000000;
+    private const uint FILE_SHARE_READ = 1;
+    private const uint FILE_SHARE_WRITE = 2;
+    private const uint CREATE_ALWAYS = 2;
+    private const uint OPEN_EXISTING = 3;
+    private const uint DRIVE_REMOVABLE = 2;
+    private const uint FORMAT_MESSAGE_IGNORE_INSERTS = 0x200;
+    private const uint FORMAT_MESSAGE_FROM_SYSTEM = 0x1000;
+    private const uint FSCTL_LOCK_VOLUME = 0x90018;
+    private const uint FSCTL_UNLOCK_VOLUME = 0x9001C;
+    private const uint FSCTL_DISMOUNT_VOLUME = 0x90020;
+    private const uint IOCTL_STORAGE_GET_DEVICE_NUMBER = 0x2D1080;
+    private const uint IOCTL_DISK_GET_DRIVE_GEOMETRY = 0x70000;
+    private const int Z_FINISH = 4;
+    private const int Z_STREAM_END = 1;
+    private const uint CHUNKSIZE = 1048576; // a whole number of sectors
+
+    internal unsafe static void bRefresh(System.Windows.Forms.Form obj)
+    {
+        Form1 form1 = (Form1)obj;
+        bSearchingDrives = true;
+        form1.comboBox1.Items.Clear();
+        uint drives = GetLogicalDrives();
+        sbyte* root = stackalloc sbyte[4];
+        root[1] = (sbyte)':';
+        root[2] = (sbyte)'\\';
+        root[3] = 0;
+        for (int i = 0; i < 26; i++)
+        {
+            root[0] = (sbyte)('A' + i);
+            if ((drives & (1u << i)) != 0 && GetDriveTypeA(root) == DRIVE_REMOVABLE)
+                form1.comboBox1.Items.Add((char)('A' + i) + ":");
+        }
+        if (form1.comboBox1.Items.Count > 0)
+            form1.comboBox1.SelectedIndex = 0;
+        bSearchingDrives = false;
+    }
+
+    internal unsafe static bool removeLockOnVolume(void* handle)
+    {
+        uint bytes;
+        return DeviceIoControl(handle, FSCTL_UNLOCK_VOLUME, null, 0, null, 0, &bytes, null) != 0;
+    }
+
+    // a string as a C string on the unmanaged heap; freed with deleteArray
+    private unsafe static sbyte* newString(string s)
+    {
+        byte[] bytes = System.Text.Encoding.Default.GetBytes(s);
+        sbyte* p = (sbyte*)newArray((uint)bytes.Length + 1);
+        Marshal.Copy(bytes, 0, (IntPtr)p, bytes.Length);
+        p[bytes.Length] = 0;
+        return p;
+    }
+
+    // the text of the last Windows error, to end a job with
+    private unsafe static Exception windowsError()
+    {
+        uint error = GetLastError();
+        sbyte* text = stackalloc sbyte[512];
+        text[0] = 0;
+        FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS, null, error, 0, text, 512, null);
+        return new Exception("Error " + error + ": " + new string(text).Trim());
+    }
+
+    // Runs a write or read on a worker thread, so Cancel and the close box keep working.
+    internal static void startJob(Form1 form1, int job)
+    {
+        imageinfo info = new imageinfo();
+        info.Articlenumber = form1.comboBoxArtNo.Text;
+        info.Revision = form1.comboBox2.Text;
+        info.Path = form1.textBox1.Text;
+        string drive = form1.comboBox1.Text;
+        bool compressed = form1.groupBox7.Visible && form1.checkBox1.Checked;
+
+        // disable what cleanupWrite re-enables
+        form1.button8.Enabled = false;
+        form1.button5.Enabled = true;
+        form1.comboBox1.Enabled = false;
+        form1.groupBox2.Enabled = false;
+        form1.button6.Enabled = false;
+        form1.button7.Enabled = false;
+        form1.groupBox1.Enabled = false;
+        form1.groupBox3.Enabled = false;
+
+        System.Threading.Thread worker = new System.Threading.Thread(delegate ()
+        {
+            string message = copyJob(job, info, drive, compressed, form1);
+            form1.Invoke((System.Windows.Forms.MethodInvoker)delegate { System.Windows.Forms.MessageBox.Show(form1, message, "ImageCopy"); });
+        });
+        // the window may close while a job runs; the thread must not keep the program alive
+        worker.IsBackground = true;
+        worker.Start();
+    }
+
+    // Writes the image onto the drive (WRITINGTODISK) or reads the drive into the image
+    // (WRITETOIMAGE), and returns the message that the job ends with.
+    internal unsafe static string copyJob(int job, imageinfo info, string drive, bool compressed, Form1 form1)
+    {
+        System.Collections.ArrayList volumes = new System.Collections.ArrayList();
+        string message;
+        status = job;
+        startTime();
+        try
+        {
+            long size = openDrive(info.Path, drive, volumes);
+            if (job == WRITINGTODISK)
+                writeImage(size, compressed);
+            else
+                readDrive(size, compressed);
+
+            if (status != job)
+                message = "The job was cancelled.";
+            else
+            {
+                message = (job == WRITINGTODISK ? "The image was written to " + drive : drive + " was read into the image")
+                    + " in " + calculateElapsedTime() / 1000.0 + " seconds.";
+                if (!string.IsNullOrEmpty(info.Articlenumber))
+                    message += "\nArticle number " + info.Articlenumber + ", revision " + info.Revision;
+            }
+        }
+        catch (Exception e)
+        {
+            message = e.Message;
+        }
+        form1.Invoke((System.Windows.Forms.MethodInvoker)delegate { cleanupWrite(volumeFileName, filelocation, volumes, form1); });
+        // cleanupWrite freed both names
+        volumeFileName = null;
+        filelocation = null;
+        return message;
+    }
+
+    // Opens, locks and dismounts the volume, opens its physical drive and returns the drive's size.
+    private unsafe static long openDrive(string path, string drive, System.Collections.ArrayList volumes)
+    {
+        uint bytes;
+        filelocation = newString(path);
+        volumeFileName = newString("\\\\.\\" + drive);
+        void* volume = CreateFileA(volumeFileName, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, null, OPEN_EXISTING, 0, null);
+        volumes.Add((IntPtr)volume);
+        // STORAGE_DEVICE_NUMBER: device type, device number, partition number
+        uint* number = stackalloc uint[3];
+        if (volume == INVALID_HANDLE_VALUE
+            || DeviceIoControl(volume, FSCTL_LOCK_VOLUME, null, 0, null, 0, &bytes, null) == 0
+            || DeviceIoControl(volume, FSCTL_DISMOUNT_VOLUME, null, 0, null, 0, &bytes, null) == 0
+            || DeviceIoControl(volume, IOCTL_STORAGE_GET_DEVICE_NUMBER, null, 0, number, 12, &bytes, null) == 0)
+            throw windowsError();
+
+        sbyte* rawDiskName = newString("\\\\.\\PhysicalDrive" + number[1]);
+        hRawDisk = CreateFileA(rawDiskName, GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, null, OPEN_EXISTING, 0, null);
+        deleteArray(rawDiskName);
+        // DISK_GEOMETRY: cylinders (64 bits), media type, tracks per cylinder, sectors per track, bytes per sector
+        uint* geometry = stackalloc uint[6];
+        if (hRawDisk == INVALID_HANDLE_VALUE
+            || DeviceIoControl(hRawDisk, IOCTL_DISK_GET_DRIVE_GEOMETRY, null, 0, geometry, 24, &bytes, null) == 0)
+            throw windowsError();
+        sectorsize = geometry[5];
+        return *(long*)geometry * geometry[3] * geometry[4] * sectorsize;
+    }
+
+    // Copies the image in filelocation onto the raw disk, unpacking a gzip image when compressed.
+    private unsafe static void writeImage(long size, bool compressed)
+    {
+        uint read, written;
+        _LARGE_INTEGER fileSize;
+        z_stream_s strm = new z_stream_s();
+        int ret = 0;
+
+        hFile = CreateFileA(filelocation, GENERIC_READ, FILE_SHARE_READ, null, OPEN_EXISTING, 0, null);
+        if (hFile == INVALID_HANDLE_VALUE || GetFileSizeEx(hFile, &fileSize) == 0)
+            throw windowsError();
+        if (!compressed && fileSize.QuadPart > size)
+            throw new Exception("The image is larger than the drive.");
+
+        sectorData = (sbyte*)newArray(CHUNKSIZE);
+        sbyte* packed = (sbyte*)newArray(CHUNKSIZE);
+        sbyte* version = newString("1.2.11");
+        if (compressed)
+            inflateInit2_(&strm, 31, version, sizeof(z_stream_s));
+        deleteArray(version);
+        try
+        {
+            while (status == WRITINGTODISK && ret != Z_STREAM_END)
+            {
+                if (!compressed)
+                {
+                    if (ReadFile(hFile, sectorData, CHUNKSIZE, &read, null) == 0)
+                        throw windowsError();
+                }
+                else
+                {
+                    // fill the whole chunk, so that only the last one is padded
+                    strm.next_out = (byte*)sectorData;
+                    strm.avail_out = CHUNKSIZE;
+                    while (strm.avail_out != 0 && ret != Z_STREAM_END)
+                    {
+                        if (strm.avail_in == 0)
+                        {
+                            if (ReadFile(hFile, packed, CHUNKSIZE, &read, null) == 0)
+                                throw windowsError();
+                            if (read == 0)
+                                throw new Exception("The compressed image is incomplete.");
+                            strm.next_in = (byte*)packed;
+                            strm.avail_in = read;
+                        }
+                        ret = inflate(&strm, 0);
+                        if (ret < 0)
+                            throw new Exception("The compressed image is damaged: " + new string(strm.msg));
+                    }
+                    read = CHUNKSIZE - strm.avail_out;
+                }
+                if (read == 0)
+                    break;
+
+                // the last chunk is padded with zeros to whole sectors
+                uint padded = (read + sectorsize - 1) / sectorsize * sectorsize;
+                for (uint i = read; i < padded; i++)
+                    sectorData[i] = 0;
+                if (WriteFile(hRawDisk, sectorData, padded, &written, null) == 0)
+                    throw windowsError();
+            }
+        }
+        finally
+        {
+            if (compressed)
+                inflateEnd(&strm);
+            deleteArray(packed);
+        }
+    }
+
+    // Copies the whole raw disk into a new image file filen, as a gzip image when compressed.
+    private unsafe static void readDrive(long size, bool compressed)
+    {
+        uint read, written;
+        z_stream_s strm = new z_stream_s();
+
+        filen = CreateFileA(filelocation, GENERIC_WRITE, 0, null, CREATE_ALWAYS, 0, null);
+        if (filen == INVALID_HANDLE_VALUE)
+            throw windowsError();
+
+        sectorData = (sbyte*)newArray(CHUNKSIZE);
+        sbyte* packed = (sbyte*)newArray(CHUNKSIZE);
+        sbyte* version = newString("1.2.11");
+        if (compressed)
+            deflateInit2_(&strm, -1, 8, 31, 8, 0, version, sizeof(z_stream_s));
+        deleteArray(version);
+        try
+        {
+            for (long done = 0; done < size && status == WRITETOIMAGE; done += read)
+            {
+                if (ReadFile(hRawDisk, sectorData, (uint)Math.Min(CHUNKSIZE, size - done), &read, null) == 0)
+                    throw windowsError();
+                if (!compressed)
+                {
+                    if (WriteFile(filen, sectorData, read, &written, null) == 0)
+                        throw windowsError();
+                    continue;
+                }
+                strm.next_in = (byte*)sectorData;
+                strm.avail_in = read;
+                deflateToImage(&strm, 0, packed);
+            }
+            if (compressed)
+                deflateToImage(&strm, Z_FINISH, packed);
+        }
+        finally
+        {
+            if (compressed)
+                deflateEnd(&strm);
+            deleteArray(packed);
+        }
+    }
+
+    // Deflates what strm holds and writes it to filen, until zlib has nothing more to give.
+    private unsafe static void deflateToImage(z_stream_s* strm, int flush, sbyte* packed)
+    {
+        uint written;
+        do
+        {
+            strm->next_out = (byte*)packed;
+            strm->avail_out = CHUNKSIZE;
+            deflate(strm, flush);
+            if (WriteFile(filen, packed, CHUNKSIZE - strm->avail_out, &written, null) == 0)
+                throw windowsError();
+        } while (strm->avail_out == 0);
+    }
+
+    // Reads the version text at URLversion; true when it names a newer version than this program's.
+    internal static bool newerVersionAvailable(VerCheckParams param)
+    {
+        string text = new System.Net.WebClient().DownloadString(param.URLversion);
+        return new Version(text.Trim()) > System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+    }
+
+    // The version check's worker: offers URLdownload when a newer version is out.
+    internal static void checkForUpdates(object obj)
+    {
+        VerCheckParams param = (VerCheckParams)obj;
+        try
+        {
+            if (!newerVersionAvailable(param))
+                System.Windows.Forms.MessageBox.Show(param.ProgName + " is up to date.", param.ProgName);
+            else if (System.Windows.Forms.MessageBox.Show("A newer version of " + param.ProgName + " is available.\nDo you want to download it now?", param.ProgName,
+                System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes)
+                System.Diagnostics.Process.Start(param.URLdownload);
+        }
+        catch (Exception e)
+        {
+            System.Windows.Forms.MessageBox.Show("The version check failed:\r\n" + e.Message, param.ProgName);
+        }
+    }
 
 }

@@ -165,3 +165,71 @@ internal unsafe partial class Module1
 	[SuppressUnmanagedCodeSecurity]
 	public static extern void* newArray(uint size);
 }
+
+[StructLayout(LayoutKind.Explicit)]
+public struct _LARGE_INTEGER
+{
+	[FieldOffset(0)] public uint LowPart;
+	[FieldOffset(4)] public int HighPart;
+	[FieldOffset(0)] public long QuadPart;
+}
+
+[StructLayout(LayoutKind.Explicit)]
+public struct _ULARGE_INTEGER
+{
+	[FieldOffset(0)] public uint LowPart;
+	[FieldOffset(4)] public uint HighPart;
+	[FieldOffset(0)] public ulong QuadPart;
+}
+
+public unsafe struct _OVERLAPPED
+{
+	public UIntPtr Internal;
+	public UIntPtr InternalHigh;
+	public uint Offset;
+	public uint OffsetHigh;
+	public void* hEvent;
+}
+
+public unsafe struct _SECURITY_ATTRIBUTES
+{
+	public uint nLength;
+	public void* lpSecurityDescriptor;
+	public int bInheritHandle;
+}
+
+public unsafe struct _iobuf
+{
+	public sbyte* _ptr;
+	public int _cnt;
+	public sbyte* _base;
+	public int _flag;
+	public int _file;
+	public int _charbuf;
+	public int _bufsiz;
+	public sbyte* _tmpfname;
+}
+
+// uLong is pointer-sized on the platforms the program runs on (32-bit Windows, 64-bit Linux).
+public unsafe struct z_stream_s
+{
+	public byte* next_in;
+	public uint avail_in;
+	public UIntPtr total_in;
+	public byte* next_out;
+	public uint avail_out;
+	public UIntPtr total_out;
+	public sbyte* msg;
+	public void* state;
+	public void* zalloc;
+	public void* zfree;
+	public void* opaque;
+	public int data_type;
+	public UIntPtr adler;
+	public UIntPtr reserved;
+}
+
+public unsafe struct _SID_IDENTIFIER_AUTHORITY
+{
+	public fixed byte Value[6];
+}
