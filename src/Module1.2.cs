@@ -682,8 +682,15 @@ internal partial class Module1
 
         System.Threading.Thread worker = new System.Threading.Thread(delegate ()
         {
-            string message = copyJob(job, info, drive, compressed, form1);
-            form1.Invoke((System.Windows.Forms.MethodInvoker)delegate { System.Windows.Forms.MessageBox.Show(form1, message, "ImageCopy"); });
+            try
+            {
+                string message = copyJob(job, info, drive, compressed, form1);
+                form1.Invoke((System.Windows.Forms.MethodInvoker)delegate { System.Windows.Forms.MessageBox.Show(form1, message, "ImageCopy"); });
+            }
+            catch (InvalidOperationException)
+            {
+                // the window was closed during the job; there is nothing left to report to
+            }
         });
         // the window may close while a job runs; the thread must not keep the program alive
         worker.IsBackground = true;
