@@ -18,6 +18,12 @@
 
 static char driveOf[4096]; /* the drive letter an open handle belongs to, or 0 for a plain file */
 
+/* the drive letter of an open handle, or 0 */
+static char driveLetter(void *handle)
+{
+    return FD(handle) >= 0 && FD(handle) < (int)sizeof driveOf ? driveOf[FD(handle)] : 0;
+}
+
 static void drivePath(char letter, char *path, size_t size)
 {
     const char *dir = getenv("IMAGECOPY_DRIVES");
@@ -92,7 +98,7 @@ int WriteFile(void *handle, const void *buffer, uint32_t size, uint32_t *written
     struct stat st;
     *written = 0;
     /* a disk does not grow: writing past its last sector fails */
-    if (FD(handle) < (int)sizeof driveOf && driveOf[FD(handle)] && fstat(FD(handle), &st) == 0
+    if (driveLetter(handle) && fstat(FD(handle), &st) == 0
         && lseek(FD(handle), 0, SEEK_CUR) + size > st.st_size) {
         errno = ENOSPC;
         return 0;
@@ -116,7 +122,7 @@ int DeviceIoControl(void *handle, uint32_t code, void *in, uint32_t inSize, void
                     uint32_t *returned, void *overlapped)
 {
     struct stat st;
-    char letter = FD(handle) >= 0 && FD(handle) < (int)sizeof driveOf ? driveOf[FD(handle)] : 0;
+    char letter = driveLetter(handle);
     *returned = 0;
     if (!letter || fstat(FD(handle), &st) != 0) {
         errno = ENOTBLK;
