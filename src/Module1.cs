@@ -81,13 +81,10 @@ internal partial class Module1
 
         try
         {
-            sbyte *tmp;
-
             // Only a name beginning with a backslash was allocated here with newArray; a plain
             // drive path must not be freed, so the first byte decides ownership.
             if (volumeFileName != null && volumeFileName[0] == '\\') // if we're dealing with a volume, remove it's volume GUID
             {
-                sbyte *p = volumeFileName;
                 Module1.deleteArray(volumeFileName);
                 volumeFileName = null;
             }
@@ -104,7 +101,6 @@ internal partial class Module1
             }
             if (sectorData != null)
             {
-                tmp = sectorData;
                 Module1.deleteArray(sectorData);
                 sectorData = null;
             }
@@ -198,7 +194,6 @@ internal partial class Module1
             }
 
             // free up the unmanaged memory areas
-            sbyte *tmp;
 
             // Only the local parameter is cleared; the caller's list keeps its entries.
             if (volumes != null)
@@ -208,14 +203,12 @@ internal partial class Module1
             // heap-allocated and may be freed here.
             if (volumeFileName != null && volumeFileName[0] == '\\') // if we're dealing with a volume, remove it's volume GUID
             {
-                sbyte *p = volumeFileName;
                 Module1.deleteArray(volumeFileName);
                 volumeFileName = null;
             }
             
             if (filelocation != null)
             {
-                tmp = filelocation;
                 // The pointers here are parameters, so setting them to null affects only this
                 // call; the caller must not reuse or free them again afterwards.
                 Module1.deleteArray(filelocation);
@@ -240,7 +233,6 @@ internal partial class Module1
             }
             if (sectorData != null)
             {
-                tmp = sectorData;
                 Module1.deleteArray(sectorData);
                 sectorData = null;
             }
