@@ -50,8 +50,8 @@ internal partial class Module1
         status = SETTINGTHENUMBER;
         // Both handles start at the -1 sentinel so Cleanup and cleanupWrite skip closing handles
         // that were never opened.
-        hFile = (void*)-1;
-        hRawDisk = (void*)-1;
+        hFile = INVALID_HANDLE_VALUE;
+        hRawDisk = INVALID_HANDLE_VALUE;
         filelocation = null;
         sectorData = null;
         sectorsize = 0;
@@ -579,7 +579,7 @@ internal partial class Module1
     internal static volatile int status;
     private static unsafe void* hFile;
     private static unsafe void* hRawDisk;
-    private static unsafe void* filen = (void*)-1;
+    private static unsafe void* filen = INVALID_HANDLE_VALUE;
     private static unsafe sbyte* volumeFileName;
     private static unsafe sbyte* filelocation;
     private static unsafe sbyte* sectorData;
