@@ -268,7 +268,7 @@ internal partial class Module1
         // No resolver is set, so external entities and DTDs referenced by the configuration file
         // are not fetched.
         Doc.XmlResolver = null;
-        bool machingArtNum = false;
+        bool matchingArtNum = false;
 
         if (System.IO.File.Exists(form1.mySettings.ConfigurationFilePath))
         {
@@ -335,7 +335,7 @@ internal partial class Module1
                         
                         form1.textBox4.Text = endpath;
                         form1.textBox1.Text = (string) form1.alImagePaths[0];
-                        machingArtNum = true;
+                        matchingArtNum = true;
                         // The break leaves only the inner loop; later ImageMappings are still
                         // scanned and a second match would add more images.
                         break;
@@ -345,7 +345,7 @@ internal partial class Module1
 
             // When no mapping matches, the lists and text fields are cleared so no stale image
             // from an earlier article number stays selectable.
-            if (machingArtNum == false)
+            if (matchingArtNum == false)
             {
                 form1.comboBox2.Items.Clear();
                 form1.alImagePaths.Clear();
